@@ -18,8 +18,9 @@ namespace DRAVALIN.Device
     public class UTLight_3AM : UTLightDevice
     {
         /// <summary>
-        /// Set to true by the constructor and by HandleOnResponse. SetLight spins on it for up to
-        /// m_ReadTimeout after writing a frame, so it decides how long a call can block.
+        /// Set to true by the constructor and by HandleOnResponse, and cleared by SetLight before it
+        /// writes a frame. SetLight spins on it for up to m_ReadTimeout after writing a frame, so it
+        /// decides how long a call can block.
         /// </summary>
         private bool m_bSendEnd;
 
@@ -310,21 +311,22 @@ namespace DRAVALIN.Device
             XmlElement pXMLEle;
             XElement pXElement;
 
-            // m_Element may be either an XmlElement or an XElement. Each is routed to its own
-            // overload, and anything else leaves the fields unchanged.
+            // m_Element may be either an XmlElement or an XElement. Its SpecificAtt child, where
+            // SaveSetting writes, is routed to its own overload, and anything else leaves the
+            // fields unchanged.
             if (null != m_Element)
             {
                 pXMLEle = m_Element as XmlElement;
                 if (null != pXMLEle)
                 {
-                    LoadSpecificAttribute(pXMLEle);
+                    LoadSpecificAttribute(pXMLEle.SelectSingleNode("SpecificAtt") as XmlElement);
                 }
                 else
                 {
                     pXElement = m_Element as XElement;
                     if (null != pXElement)
                     {
-                        LoadSpecificAttribute(pXElement);
+                        LoadSpecificAttribute(pXElement.Element("SpecificAtt"));
                     }
                 }
             }
@@ -585,6 +587,7 @@ namespace DRAVALIN.Device
                     baSendBuff[16] = 0x0A;
                     #endregion
 
+                    m_bSendEnd = false;
                     m_SerialPort.Write(baSendBuff);
                 }
 
