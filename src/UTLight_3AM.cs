@@ -522,7 +522,6 @@ namespace DRAVALIN.Device
                     #region  Prepare Send Buff
                     // Each command is one 17-byte ASCII frame: ':' then six hex-digit pairs (12
                     // characters), then a two-character LRC, then CR LF.
-                    byte[] baTemp = new byte[1];
                     byte[] baSendBuff = new byte[17];
 
                     // A digit n becomes the character 0x30 + n, so 0 to 9 map to '0' to '9'.
@@ -530,9 +529,7 @@ namespace DRAVALIN.Device
                     byte bASCComplement = 0x30;
                     byte bHexComplement = 7;
 
-                    baTemp = Encoding.ASCII.GetBytes(":");
-
-                    baSendBuff[0] = baTemp[0];
+                    baSendBuff[0] = Encoding.ASCII.GetBytes(":")[0];
                     // Characters 1 to 10 are fixed except character 8. As pairs they read "01",
                     // "06", "00", "0c", "00", where c is the channel digit.
                     baSendBuff[1] = (byte)(bASCComplement + 0x00);
@@ -594,8 +591,7 @@ namespace DRAVALIN.Device
                 #region CallBack To Close All Progress
                 // This waits for the response flag, or for m_ReadTimeout milliseconds, whichever
                 // comes first.
-                Func<Boolean> myFunc = () => (m_bSendEnd);
-                SpinWait.SpinUntil(myFunc, m_ReadTimeout);
+                SpinWait.SpinUntil(() => m_bSendEnd, m_ReadTimeout);
                 #endregion
             }
         }
